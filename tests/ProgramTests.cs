@@ -32,6 +32,7 @@ namespace CETS_Credentials_Tool
         [Fact]
         public void ValidArgumentsStoreCredentials()
         {
+            Registry.CurrentUser.DeleteSubKeyTree(KeyPath, false);
             Assert.Equal(new[] { "OK: CETS credentials set for 520000.T12345" }, Run("520000", "t12345"));
 
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(KeyPath))
